@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+namespace ThreadsWriter.Updates.Tests {
+    public class HelperTests {
+        // The app's hand-off: a job folder as the app lays it, the helper started by UpdateJob, its records read back.
+        [Fact]
+        public async Task HelperStopsAtTheDistributorSignature() {
+            var job = Kit.Folder(Kit.Updates);
+            try {
+                var helper = Path.Combine(job, "helper", "UpdaterHelper.exe");
+                Directory.CreateDirectory(Path.GetDirectoryName(helper));
+                File.Copy(typeof(UpdateJob).Assembly.Location, helper);
+                File.WriteAllText(Path.Combine(job, "request.json"), UpdateCore.Json.Serialize(new UpdateRequest { verifyOnly = true, installDir = Path.Combine(job, "test-install") }));
+                File.WriteAllText(Path.Combine(job, "update.json"), Kit.Envelope(Kit.Package(job)));
+                using (var process = await UpdateJob.StartHelper(helper, job)) {
+                    var error = await Assert.ThrowsAsync<Exception>(() => UpdateJob.WaitReady(process, job));
+                    Assert.StartsWith("업데이트 도우미가 시작되지 않았어요", error.Message);
+                    process.WaitForExit();
+                    Assert.Equal(1, process.ExitCode);
+                }
+                var receipt = UpdateCore.Json.Deserialize<UpdateReceipt>(File.ReadAllText(Path.Combine(job, "result.json")));
+                Assert.Equal("failed", receipt.status);
+                Assert.Equal("배포자 서명이 일치하지 않아 업데이트를 중단했어요.", receipt.message);
+                Assert.True(UpdateCore.Json.Deserialize<UpdateProgressState>(File.ReadAllText(Path.Combine(job, "progress.json"))).terminal);
+            } finally { Directory.Delete(job, true); }
+        }
+    }
+}
