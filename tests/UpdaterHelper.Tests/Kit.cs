@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Xunit;
 namespace ThreadsWriter.Updates.Tests {
     // The tests' own signing key and packages: the distributor's key is not ours, so tests pass this key to UpdateCore.Verify.
     static class Kit {
@@ -12,6 +13,7 @@ namespace ThreadsWriter.Updates.Tests {
         public static readonly string[] Names = { "ThreadsWriter.exe", "ThreadsWriter.exe.config", "UpdaterHelper.exe", "web/index.html", "web/app.js" };
         public static readonly string Updates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ThreadsWriter", "updates");
         public static string Folder(string parent) { var d = Path.Combine(parent, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+        public static string Error(Action action) { return Assert.Throws<Exception>(action).Message; }
         // Writes version 1.2.0 of the program files into dir/package, zips them into dir/update.zip and returns their manifest.
         public static UpdateManifest Package(string dir) {
             var files = Names.Select(n => { var p = Path.Combine(dir, "package", n); Directory.CreateDirectory(Path.GetDirectoryName(p)); File.WriteAllText(p, n + " 1.2.0"); return new UpdateFile { path = n, bytes = new FileInfo(p).Length, sha256 = UpdateCore.Hash(p) }; }).ToArray();
