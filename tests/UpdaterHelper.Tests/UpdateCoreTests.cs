@@ -12,8 +12,8 @@ namespace ThreadsWriter.Updates.Tests {
         [Fact]
         public void VerifyTakesOnlyWhatTheKeySigned() {
             var m = Kit.Package(dir);
-            var envelope = UpdateCore.Json.Deserialize<UpdateEnvelope>(Kit.Envelope(m));
-            var back = UpdateCore.Verify(Kit.Envelope(m), Kit.PublicKey);
+            var signed = Kit.Envelope(m); var envelope = UpdateCore.Json.Deserialize<UpdateEnvelope>(signed);
+            var back = UpdateCore.Verify(signed, Kit.PublicKey);
             Assert.Equal("1.2.0", back.version);
             Assert.Equal(Kit.Names, back.files.Select(f => f.path));
             var payload = Convert.FromBase64String(envelope.payload); payload[20] ^= 1;
