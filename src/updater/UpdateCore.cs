@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 namespace ThreadsWriter.Updates {
     public sealed class UpdateEnvelope { public string payload = "", signature = ""; }
     public sealed class UpdateFile { public string path = "", sha256 = ""; public long bytes; }
