@@ -113,7 +113,7 @@ namespace ThreadsWriter.Updates {
                     if (e.FullName.EndsWith("/") || e.FullName.EndsWith("\\")) throw new Exception("배포 ZIP에는 파일만 포함해야 해요.");
                     SafeRelative(e.FullName); var item = m.files.SingleOrDefault(x => x.path == e.FullName);
                     var mode = (e.ExternalAttributes >> 16) & 0xF000;
-                    if (item == null || !names.Add(e.FullName) || e.Length != item.bytes || mode == 0xA000 || (e.ExternalAttributes & 1024) != 0) throw new Exception("ZIP 파일 목록이 서명 정보와 달라요.");
+                    if (item == null || !names.Add(e.FullName) || e.Length != item.bytes || mode == 0xA000 || (e.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0) throw new Exception("ZIP 파일 목록이 서명 정보와 달라요.");
                 }
                 if (names.Count != m.files.Length) throw new Exception("업데이트 파일이 누락됐어요.");
                 Directory.CreateDirectory(destination);
