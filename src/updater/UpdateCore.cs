@@ -68,9 +68,9 @@ namespace ThreadsWriter.Updates {
         }
         public static void SafeRelative(string name) {
             if (string.IsNullOrEmpty(name) || name.Length > 180 || name.Contains("\\") || name.Contains(":") || name.StartsWith("/") || name.Split('/').Any(x => x == "" || x == "." || x == ".." || x.EndsWith(".") || x.EndsWith(" ") || x.Any(c => c < 32) || Regex.IsMatch(x, @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\.|$)", RegexOptions.IgnoreCase))) throw new Exception("허용되지 않은 업데이트 파일 경로예요.");
-            var baseNames = new[] { "web/", "third-party/", "예시/" };
+            var programFolders = new[] { "web/", "third-party/", "예시/" };
             var programFiles = new[] { "ThreadsWriter.exe", "ThreadsWriter.exe.config", "UpdaterHelper.exe", "UpdaterHelper.exe.config", "aside-product.js", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "사용안내.md", "처음사용하기.txt", "텔레그램 사용안내.md", "업데이트 사용안내.md" };
-            if (!programFiles.Contains(name) && !baseNames.Any(r => name.StartsWith(r, StringComparison.Ordinal))) throw new Exception("프로그램 파일 외에는 업데이트로 덮어쓸 수 없어요: " + name);
+            if (!programFiles.Contains(name) && !programFolders.Any(r => name.StartsWith(r, StringComparison.Ordinal))) throw new Exception("프로그램 파일 외에는 업데이트로 덮어쓸 수 없어요: " + name);
         }
         public static void NoLinks(string path) {
             for (var p = Path.GetFullPath(path); !string.IsNullOrEmpty(p); p = Path.GetDirectoryName(p)) if ((Directory.Exists(p) || File.Exists(p)) && (File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new Exception("연결된 폴더에는 업데이트할 수 없어요.");
